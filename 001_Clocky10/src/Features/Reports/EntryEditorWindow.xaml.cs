@@ -1,0 +1,21 @@
+using System.Windows;
+using Wpf.Ui.Appearance;
+using Wpf.Ui.Controls;
+
+namespace Clocky10.Features.Reports;
+
+/// <summary>Ventana del editor de registros (crear/editar).</summary>
+public partial class EntryEditorWindow : FluentWindow
+{
+    public EntryEditorWindow(AppEnvironment env, Clocky10.Core.TimeEntry? entry)
+    {
+        var vm = new EntryEditorViewModel(env, entry);
+        // Save and Delete close the window through this handler.
+        vm.CloseRequested += Close;
+        DataContext = vm;
+        InitializeComponent();
+        // The Mica backdrop waits for SourceInitialized, when the window handle exists.
+        SourceInitialized += (_, _) =>
+            SystemThemeWatcher.Watch(this, WindowBackdropType.Mica, true);
+    }
+}

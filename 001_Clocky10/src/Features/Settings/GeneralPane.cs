@@ -1,0 +1,9 @@
+using System.Windows.Controls;
+namespace Clocky10.Features.Settings;
+public partial class GeneralPane : UserControl
+{
+    /// <summary>
+    /// Only loads the XAML layout; no logic lives here.
+    /// </summary>
+    public GeneralPane() => InitializeComponent();
+}

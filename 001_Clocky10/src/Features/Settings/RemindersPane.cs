@@ -1,0 +1,10 @@
+using System.Windows.Controls;
+using Clocky10.Core;
+namespace Clocky10.Features.Settings;
+public partial class RemindersPane : UserControl
+{
+    /// <summary>
+    /// Only loads the XAML layout; no logic lives here.
+    /// </summary>
+    public RemindersPane() => InitializeComponent();
+}
