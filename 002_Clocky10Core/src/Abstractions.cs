@@ -1,5 +1,3 @@
-using Clocky10.Core.Models;
-
 namespace Clocky10.Core;
 
 /// <summary>
@@ -9,6 +7,20 @@ namespace Clocky10.Core;
 /// Además del id de la tarea lleva su referencia, si se pudo obtener: pasarla entera evita un re-fetch.
 /// </remarks>
 public sealed record RemoteTimer(string RemoteId, string? TaskId, TaskRef? Task, DateTimeOffset? Start);
+
+/// <summary>
+/// Almacén de anotaciones de tiempo.
+/// </summary>
+public interface IEntryStore
+{
+    /// <summary>Anotaciones en el orden guardado, la más antigua primero.</summary>
+    IReadOnlyList<TimeEntry> Entries { get; }
+
+    /// <summary>Sustituye la anotación con el mismo Id o, si no hay, la añade al final.</summary>
+    void Upsert(TimeEntry entry);
+
+    void Delete(Guid id);
+}
 
 /// <summary>
 /// Un proveedor de tareas.

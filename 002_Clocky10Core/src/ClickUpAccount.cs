@@ -19,8 +19,8 @@ public sealed record ClickUpAccount
     [JsonPropertyName("colorIndex")] public int ColorIndex { get; init; }
 
     /// <summary>El workspace conectado.</summary>
-    [JsonPropertyName("teamId")]    public string TeamId { get; init; } = "";
-    [JsonPropertyName("teamName")]  public string TeamName { get; init; } = "";
+    [JsonPropertyName("teamId")]    public string? TeamId { get; init; }
+    [JsonPropertyName("teamName")]  public string? TeamName { get; init; }
 
     [JsonPropertyName("userId")]    public long? UserId { get; init; }
     [JsonPropertyName("userName")]  public string UserName { get; init; } = "";

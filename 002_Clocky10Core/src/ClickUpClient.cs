@@ -5,6 +5,9 @@ using System.Text.Json.Serialization;
 
 namespace Clocky10.Core;
 
+/// <summary>Clase de error del cliente de ClickUp.</summary>
+public enum ClickUpErrorKind { Unauthorized, RateLimited, Http, Decoding, Network }
+
 /// <summary>Errores del cliente de la API de ClickUp, como valor comprobable en los tests.</summary>
 public sealed class ClickUpException : Exception
 {
@@ -226,7 +229,7 @@ public sealed class ClickUpApi
     /// <summary>
     /// Truncates sub-millisecond parts: epoch plus 1.5 s gives 1500.
     /// </summary>
-    private static long Millis(DateTimeOffset d) => (long)(d - DateTimeOffset.UnixEpoch).TotalMilliseconds;
+    private static long Millis(DateTimeOffset d) => d.ToUnixTimeMilliseconds();
 
     // -- usuario y estructura -------------------------------------------------------
 

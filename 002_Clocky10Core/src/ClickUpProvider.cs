@@ -1,6 +1,3 @@
-using Clocky10.Core.Models;
-using Clocky10.Core.Settings;
-
 namespace Clocky10.Core;
 
 /// <summary>Conector de ClickUp con el Espacio y el Filtro de Equipo de cada cuenta.</summary>

@@ -4,6 +4,9 @@ using System.Linq;
 
 namespace Clocky10.Core;
 
+/// <summary>Cuán cerca está la fecha límite. Rest: tarea sin fecha.</summary>
+public enum DueUrgency { Overdue, Today, Tomorrow, ThisWeek, Later, Rest }
+
 public sealed record DueLabel(string Text, DueUrgency Urgency)
 {
     /// <summary>null when there's no date at all.</summary>

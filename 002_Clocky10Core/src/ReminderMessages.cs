@@ -57,7 +57,7 @@ public sealed class ReminderMessagePicker
     }
 
     /// <summary>Elige el siguiente mensaje renderizado con la tarea indicada.</summary>
-    public string Next(string task, Random? random = null)
+    public string Next(string? task, Random? random = null)
     {
         var rng = random ?? Random.Shared;
         // An empty template list always falls back to DefaultActive, never to DefaultIdle.

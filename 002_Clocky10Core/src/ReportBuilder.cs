@@ -47,6 +47,9 @@ public sealed record Report(
         ActiveDays > 0 ? Total / ActiveDays : TimeSpan.Zero;
 }
 
+/// <summary>Periods the reports header offers, in the picker's order.</summary>
+public enum ReportPeriod { Today, Yesterday, ThisWeek, LastWeek, ThisMonth, LastMonth, Custom }
+
 /// <summary>
 /// Names for the presets the header offers.
 /// </summary>

@@ -3,7 +3,10 @@ using System.Text.Json.Serialization;
 namespace Clocky10.Core;
 
 /// <summary>Origen de una tarea. El valor rawValue se persiste.</summary>
-public enum TaskSource { Clickup, Local }
+public enum TaskSource { ClickUp, Local }
+
+/// <summary>Nivel de la jerarquía de ClickUp que hace de cliente. Folder es el que la app llama «cliente».</summary>
+public enum ClientLevel { Space, Folder, List }
 
 /// <summary>
 /// RawValue strings are persisted, so changing one leaves stored values unreadable. An unknown
@@ -13,7 +16,7 @@ public enum TaskSource { Clickup, Local }
 public static class TaskEnumExtensions
 {
     /// <summary>Valor del enum como raw string, fijo y estable (no cambia con renombrar el miembro C#).</summary>
-    public static string RawValue(this TaskSource source) => source == TaskSource.Clickup ? "clickup" : "local";
+    public static string RawValue(this TaskSource source) => source == TaskSource.ClickUp ? "clickup" : "local";
 
     /// <summary>Raw string para persistencia y diagnóstico del nivel de cliente.</summary>
     public static string RawValue(this ClientLevel level) => level switch
@@ -24,7 +27,7 @@ public static class TaskEnumExtensions
     };
 
     /// <summary>Valor persistido → enum; null si falta o no se reconoce.</summary>
-    public static ClientLevel? ParseClientLevel(string? raw) => raw switch
+    public static ClientLevel? ParseClientLevel(this string? raw) => raw switch
     {
         "space" => ClientLevel.Space,
         "folder" => ClientLevel.Folder,

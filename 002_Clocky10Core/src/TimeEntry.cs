@@ -2,6 +2,9 @@ using System.Text.Json.Serialization;
 
 namespace Clocky10.Core;
 
+/// <summary>De dónde sale una anotación.</summary>
+public enum EntryOrigin { Manual, MenuBar, ClickUp, Reminder, Hotkey }
+
 /// <summary>Valor en bruto del origen de una anotación.</summary>
 public static class EntryOriginExtensions
 {

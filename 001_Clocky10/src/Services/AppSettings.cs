@@ -108,7 +108,7 @@ public sealed class AppSettings : ObservableObject
         MenuBarMaxChars = data.MenuBarMaxChars ?? 22;
         ShowSecondsInMenuBar = data.ShowSecondsInMenuBar ?? true;
         // A missing or unrecognised clientLevel string falls back to ClientMentioned.
-        ClientLevel = data.ClientLevel.ParseClientLevel() ?? ClientLevel.ClientMentioned;
+        ClientLevel = data.ClientLevel.ParseClientLevel() ?? ClientLevel.Folder;
         PollSeconds = data.PollSeconds ?? 20;
         FollowClickUpTimers = data.FollowClickUpTimers ?? true;
         PushTimersToClickUp = data.PushTimersToClickUp ?? true;

@@ -91,7 +91,7 @@ public sealed class TimeTracker : ObservableObject
     /// <param name="at">When the task changed. Defaults to now.</param>
     /// <param name="remoteId">When another machine started this, the provider id its log entry carries. A
     /// running entry of the same task is left alone and only takes on this id.</param>
-    public void Start(TaskRef task, EntryOrigin origin, DateTimeOffset? at = null, string? remoteId = null,
+    public void Start(TaskRef task, EntryOrigin origin = EntryOrigin.MenuBar, DateTimeOffset? at = null, string? remoteId = null,
         ChangeCause cause = ChangeCause.Local)
     {
         var when = at ?? DateTimeOffset.Now;

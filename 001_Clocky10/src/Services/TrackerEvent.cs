@@ -4,6 +4,16 @@ using Clocky10.Core;
 namespace Clocky10.Services;
 
 /// <summary>
+/// Who made a change: the user in this app (Local), or ClickUp's copy arriving through sync
+/// (Remote), which must not be sent back.
+/// </summary>
+public enum ChangeCause
+{
+    Local,
+    Remote,
+}
+
+/// <summary>
 /// A change to the time log. The payload carries the entries, so a subscriber acts without
 /// calling back for them.
 /// </summary>

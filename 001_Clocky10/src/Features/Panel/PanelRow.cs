@@ -51,7 +51,7 @@ public sealed class HeaderRow : PanelRow
 /// </summary>
 public sealed partial class TaskRow : PanelRow
 {
-    public TaskRow(TaskRef task, string section, ClientLevel level, bool isCurrent, bool isHidden)
+    public TaskRow(TaskRef task, string section, ClientLevel level, bool isCurrent = false, bool isHidden = false)
     {
         Task       = task;
         Section    = section;

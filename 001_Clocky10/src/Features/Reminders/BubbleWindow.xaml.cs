@@ -50,7 +50,7 @@ public partial class BubbleWindow : Window
     {
         // The offset is remembered so a re-placement after a DPI change keeps it.
         OffsetX = offsetX;
-        TrayPlacement.PlaceNearTray(this, offsetX: offsetX);
+        TrayPlacement.PlaceNearTray(this, offsetDip: offsetX);
     }
 
     public void Present()

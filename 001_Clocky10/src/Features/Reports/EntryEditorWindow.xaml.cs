@@ -18,4 +18,7 @@ public partial class EntryEditorWindow : FluentWindow
         SourceInitialized += (_, _) =>
             SystemThemeWatcher.Watch(this, WindowBackdropType.Mica, true);
     }
+
+    // Cancel closes without saving; IsCancel also routes Esc here.
+    private void Cancel_Click(object sender, RoutedEventArgs e) => Close();
 }

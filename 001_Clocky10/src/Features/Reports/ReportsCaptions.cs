@@ -81,6 +81,6 @@ public sealed record DayChartData(IReadOnlyList<DateTimeOffset> Days, IReadOnlyL
 /// diálogo de "guardar como" y mostrar un error.
 /// </summary>
 public sealed record ReportsActions(
-    Action<TimeEntry> EditEntry,
+    Action<TimeEntry?> EditEntry,
     Func<string, string?> AskSavePath,
     Action<string> ShowError);

@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Globalization;
+using System.IO;
 using System.Text;
 using Clocky10.Core;
 using Clocky10.Features.Settings;
@@ -91,13 +92,13 @@ public sealed partial class ReportsViewModel : ObservableObject, IDisposable
     public string AverageText => DurationFormat.Short(_report.AveragePerActiveDay);
 
     public string ClientCountTitle =>
-        Level == ClientLevel.Client
+        Level == ClientLevel.Folder
             ? "Clientes"
             : Level.Label() + "s";
     public string ClientCountText => _report.ByClient.Count.ToString(CultureInfo.CurrentCulture);
     public string TaskCountText => _report.ByTask.Count.ToString(CultureInfo.CurrentCulture);
 
-    public string ClientCardTitle => "Por " + (Level == ClientLevel.Client ? "cliente" : Level.Label().ToLower(CultureInfo.CurrentCulture));
+    public string ClientCardTitle => "Por " + (Level == ClientLevel.Folder ? "cliente" : Level.Label().ToLower(CultureInfo.CurrentCulture));
 
     public string TaskCardTitle => SelectedClientName is { } name ? "Tareas · " + name : "Tareas";
 

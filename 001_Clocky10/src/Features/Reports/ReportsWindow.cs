@@ -24,9 +24,9 @@ public partial class ReportsWindow : FluentWindow
         // The callback returns nothing, so the message box task goes to UiThread.Forget instead of
         // being awaited by the view model.
         _model = new ReportsViewModel(env, new ReportsActions(
-            editEntry: OpenEditor,
-            askSavePath: AskSavePath,
-            report: message => UiThread.Forget(ShowErrorAsync(message), "aviso de informes")));
+            EditEntry: OpenEditor,
+            AskSavePath: AskSavePath,
+            ShowError: message => UiThread.Forget(ShowErrorAsync(message), "aviso de informes")));
         DataContext = _model;
         InitializeComponent();
         SourceInitialized += (_, _) => SystemThemeWatcher.Watch(this, WindowBackdropType.Mica, true);
@@ -34,7 +34,7 @@ public partial class ReportsWindow : FluentWindow
         Closed += (_, _) => _model.Dispose();
     }
 
-    private void OpenEditor(TimeEntry entry)
+    private void OpenEditor(TimeEntry? entry)
     {
         // The owner keeps the editor above this window, and ShowDialog blocks until the editor
         // closes.

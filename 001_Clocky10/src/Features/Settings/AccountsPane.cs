@@ -77,6 +77,7 @@ public sealed partial class AccountsViewModel : ObservableObject, IDisposable
     /// </summary>
     public string LastPollText => _env.Sync.LastPoll is { } t
         ? Relative(DateTimeOffset.Now - t) : "";
+    public bool HasLastPoll => _env.Sync.LastPoll is not null;
     public string? SyncError => _env.Sync.LastError;
     [RelayCommand]
     private void Select(string? id)
@@ -163,7 +164,7 @@ public sealed partial class AccountsViewModel : ObservableObject, IDisposable
     }
     private void OnTrackerChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(ClockyTracker.Now)) OnPropertyChanged(nameof(LastPollText));
+        if (e.PropertyName == nameof(TimeTracker.Now)) OnPropertyChanged(nameof(LastPollText));
     }
     private static string Relative(TimeSpan t)
     {

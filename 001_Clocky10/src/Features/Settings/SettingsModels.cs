@@ -2,6 +2,15 @@ using Clocky10.Core;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Wpf.Ui.Controls;
 namespace Clocky10.Features.Settings;
+/// <summary>Las secciones de la ventana de ajustes, en el orden del menú lateral.</summary>
+public enum SettingsPane { Accounts, Reminders, Messages, General }
+
+/// <summary>
+/// Pide confirmación para una acción destructiva; true sólo si el usuario pulsa
+/// <paramref name="confirmText"/>.
+/// </summary>
+public delegate Task<bool> ConfirmAsync(string title, string message, string confirmText);
+
 /// <summary>Una sección del menú lateral.</summary>
 public sealed record PaneItem(SettingsPane Pane, string Title, SymbolRegular Symbol);
 
