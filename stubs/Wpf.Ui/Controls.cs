@@ -5,31 +5,13 @@ using System.Windows.Media;
 
 namespace Wpf.Ui.Controls;
 
-/// <summary>A plain Window; backdrop and title-bar settings are only stored. Follows the theme brushes.</summary>
+/// <summary>A plain Window that follows the theme brushes.</summary>
 public class FluentWindow : Window
 {
-    public static readonly DependencyProperty WindowBackdropTypeProperty = DependencyProperty.Register(
-        nameof(WindowBackdropType), typeof(WindowBackdropType), typeof(FluentWindow), new PropertyMetadata(WindowBackdropType.None));
-
-    public static readonly DependencyProperty ExtendsContentIntoTitleBarProperty = DependencyProperty.Register(
-        nameof(ExtendsContentIntoTitleBar), typeof(bool), typeof(FluentWindow), new PropertyMetadata(false));
-
     public FluentWindow()
     {
         SetResourceReference(BackgroundProperty, "ApplicationBackgroundBrush");
         SetResourceReference(ForegroundProperty, "TextFillColorPrimaryBrush");
-    }
-
-    public WindowBackdropType WindowBackdropType
-    {
-        get => (WindowBackdropType)GetValue(WindowBackdropTypeProperty);
-        set => SetValue(WindowBackdropTypeProperty, value);
-    }
-
-    public bool ExtendsContentIntoTitleBar
-    {
-        get => (bool)GetValue(ExtendsContentIntoTitleBarProperty);
-        set => SetValue(ExtendsContentIntoTitleBarProperty, value);
     }
 }
 
