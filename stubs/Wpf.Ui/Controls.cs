@@ -36,22 +36,17 @@ public class Button : System.Windows.Controls.Button
         ClearValue(BackgroundProperty);
         ClearValue(ForegroundProperty);
         ClearValue(BorderBrushProperty);
-        (object? back, Brush? fore) = Appearance switch
+        object? back = Appearance switch
         {
-            ControlAppearance.Primary or ControlAppearance.Info => ((object?)"AccentBrush", Brushes.White),
-            ControlAppearance.Danger => (Rgb(0xC4, 0x2B, 0x1C), Brushes.White),
-            ControlAppearance.Success => (Rgb(0x0F, 0x7B, 0x0F), Brushes.White),
-            ControlAppearance.Caution => (Rgb(0x9D, 0x5D, 0x00), Brushes.White),
-            ControlAppearance.Dark => (Rgb(0x20, 0x20, 0x20), Brushes.White),
-            ControlAppearance.Light => (Rgb(0xF9, 0xF9, 0xF9), Rgb(0x1B, 0x1B, 0x1B)),
-            ControlAppearance.Transparent => (Brushes.Transparent, null),
-            _ => (null, null),
+            ControlAppearance.Primary => "AccentBrush",
+            ControlAppearance.Danger => Rgb(0xC4, 0x2B, 0x1C),
+            _ => null,
         };
         if (back is null) return; // Secondary: WPF's default button
         Template = _flat ??= FlatTemplate();
         if (back is string key) SetResourceReference(BackgroundProperty, key);
         else Background = (Brush)back;
-        if (fore is not null) Foreground = fore;
+        Foreground = Brushes.White;
         BorderBrush = Brushes.Transparent;
         if (ReadLocalValue(PaddingProperty) == DependencyProperty.UnsetValue)
             SetCurrentValue(PaddingProperty, new Thickness(12, 5, 12, 5));

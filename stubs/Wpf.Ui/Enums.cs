@@ -1,11 +1,11 @@
 // Stand-in for the WPF-UI package: holds only the members this app calls.
 namespace Wpf.Ui.Controls
 {
-    public enum ControlAppearance { Primary, Secondary, Info, Dark, Light, Danger, Success, Caution, Transparent }
+    public enum ControlAppearance { Primary, Secondary, Danger }
 
-    public enum WindowBackdropType { None, Auto, Mica, Acrylic, Tabbed }
+    public enum WindowBackdropType { Mica }
 
-    public enum MessageBoxResult { None, Primary, Secondary }
+    public enum MessageBoxResult { None, Primary }
 
     /// <summary>Each value is the glyph's code point in Segoe Fluent Icons / Segoe MDL2 Assets.</summary>
     public enum SymbolRegular
@@ -23,5 +23,5 @@ namespace Wpf.Ui.Controls
 
 namespace Wpf.Ui.Appearance
 {
-    public enum ApplicationTheme { Unknown, Dark, Light, HighContrast }
+    public enum ApplicationTheme { Unknown, Dark, Light }
 }

@@ -1,21 +1,18 @@
 // Stand-in for the WPF-UI package: holds only the members this app calls.
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Data;
 
 namespace Wpf.Ui.Controls;
 
 /// <summary>
-/// Hosts WPF's sealed PasswordBox. <see cref="Password"/> is a two-way bindable dependency property
-/// kept in sync with the inner box both ways; <see cref="PasswordChanged"/> is raised on every change.
+/// Hosts WPF's sealed PasswordBox. <see cref="Password"/> is kept in sync with the inner box both
+/// ways; <see cref="PasswordChanged"/> is raised on every change.
 /// </summary>
 public class PasswordBox : UserControl
 {
     public static readonly DependencyProperty PasswordProperty = DependencyProperty.Register(
         nameof(Password), typeof(string), typeof(PasswordBox),
-        new FrameworkPropertyMetadata("", FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
-            (d, e) => ((PasswordBox)d).OnPasswordPropertyChanged((string?)e.NewValue ?? ""))
-        { DefaultUpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
+        new PropertyMetadata("", (d, e) => ((PasswordBox)d).OnPasswordPropertyChanged((string?)e.NewValue ?? "")));
 
     public static readonly RoutedEvent PasswordChangedEvent = EventManager.RegisterRoutedEvent(
         nameof(PasswordChanged), RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(PasswordBox));

@@ -107,7 +107,7 @@ public sealed class AppSettings : ObservableObject
         ShowTaskInMenuBar = data.ShowTaskInMenuBar ?? true;
         MenuBarMaxChars = data.MenuBarMaxChars ?? 22;
         ShowSecondsInMenuBar = data.ShowSecondsInMenuBar ?? true;
-        // A missing or unrecognised clientLevel string falls back to ClientMentioned.
+        // A missing or unrecognised clientLevel string falls back to Folder.
         ClientLevel = data.ClientLevel.ParseClientLevel() ?? ClientLevel.Folder;
         PollSeconds = data.PollSeconds ?? 20;
         FollowClickUpTimers = data.FollowClickUpTimers ?? true;
