@@ -2,6 +2,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using Wpf.Ui.Appearance;
 
 namespace Wpf.Ui.Controls;
 
@@ -39,7 +40,7 @@ public class Button : System.Windows.Controls.Button
         object? back = Appearance switch
         {
             ControlAppearance.Primary => "AccentBrush",
-            ControlAppearance.Danger => Rgb(0xC4, 0x2B, 0x1C),
+            ControlAppearance.Danger => ApplicationThemeManager.Brush(0xC42B1C),
             _ => null,
         };
         if (back is null) return; // Secondary: WPF's default button
@@ -50,13 +51,6 @@ public class Button : System.Windows.Controls.Button
         BorderBrush = Brushes.Transparent;
         if (ReadLocalValue(PaddingProperty) == DependencyProperty.UnsetValue)
             SetCurrentValue(PaddingProperty, new Thickness(12, 5, 12, 5));
-    }
-
-    private static SolidColorBrush Rgb(byte r, byte g, byte b)
-    {
-        var brush = new SolidColorBrush(Color.FromRgb(r, g, b));
-        brush.Freeze();
-        return brush;
     }
 
     private static ControlTemplate FlatTemplate()

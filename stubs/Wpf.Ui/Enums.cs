@@ -23,5 +23,5 @@ namespace Wpf.Ui.Controls
 
 namespace Wpf.Ui.Appearance
 {
-    public enum ApplicationTheme { Unknown, Dark, Light }
+    public enum ApplicationTheme { Dark, Light }
 }
