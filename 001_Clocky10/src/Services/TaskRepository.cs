@@ -152,6 +152,8 @@ public sealed class TaskRepository : ObservableObject
             Projects = [];
             LastError = null;
             IsRefreshing = false;
+            OnPropertyChanged(nameof(IsConnected));
+            OnPropertyChanged(nameof(LastRefresh));
             return;
         }
         // Remote tasks first, locals appended.

@@ -55,6 +55,12 @@ public sealed partial class PanelViewModel
             RebuildAccounts();
             RefreshHeader();
         }
+        else if (sender is null)
+        {
+            // ClientLevel also names the header's client and the project choices.
+            RefreshHeader();
+            if (Mode == PanelMode.NewTask) RefreshProjects();
+        }
         RebuildRows();
         RefreshFooter();
     }

@@ -478,6 +478,8 @@ public sealed class TrayIconController : IDisposable
         // disposal.
         SystemEvents.UserPreferenceChanged -= OnSystemPreferenceChanged;
         SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged;
+        // The tracker outlives this object and would keep repainting the disposed icon.
+        _env.Tracker.PropertyChanged -= OnTrackerChanged;
         _bubble.Close(false);
         Panel.CloseForShutdown();
         _icon.Dispose();
