@@ -15,13 +15,7 @@ public sealed record CUStatus
 		// Materialized once because the sequence is scanned twice.
 		IReadOnlyList<CUStatus> list = statuses as IReadOnlyList<CUStatus> ?? statuses.ToList();
 		// A "closed" entry whose Status is null falls through to the "done" search.
-		string? text = list.FirstOrDefault(s => s.Type == "closed")?.Status
-		               ?? list.LastOrDefault(s => s.Type == "done")?.Status;
-		if (text is null)
-		{
-			return null;
-		}
-
-		return text;
+		return list.FirstOrDefault(s => s.Type == "closed")?.Status
+		       ?? list.LastOrDefault(s => s.Type == "done")?.Status;
 	}
 }

@@ -59,14 +59,12 @@ public sealed class ClickUpProvider(
             ? spaces
             : [.. spaces.Where(s => _spaceIds.Contains(s.Id.Value))];
 
-        var api = _api;
-        var accountId = AccountId;
         // Spaces are queried concurrently. If one request fails, the whole call fails, and the
         // results keep the order of inScope.
         var perSpace = await Task.WhenAll(inScope.Select(async space =>
         {
-            var foldersReq = api.FoldersAsync(space.Id.Value, cancellationToken);
-            var listsReq = api.FolderlessListsAsync(space.Id.Value, cancellationToken);
+            var foldersReq = _api.FoldersAsync(space.Id.Value, cancellationToken);
+            var listsReq = _api.FolderlessListsAsync(space.Id.Value, cancellationToken);
             // Both requests are sent before either is awaited. The awaits below only read results
             // that are already there.
             await Task.WhenAll(foldersReq, listsReq);
@@ -91,7 +89,7 @@ public sealed class ClickUpProvider(
                             ListName = list.Name,
                         },
                         SiblingCount = lists.Count,
-                        AccountId = accountId,
+                        AccountId = AccountId,
                     });
                 }
             }
@@ -106,7 +104,7 @@ public sealed class ClickUpProvider(
                     Id = list.Id.Value,
                     Location = new TaskLocation { SpaceId = space.Id.Value, SpaceName = space.Name, ListId = list.Id.Value, ListName = list.Name },
                     SiblingCount = direct.Count,
-                    AccountId = accountId,
+                    AccountId = AccountId,
                 });
             }
 
@@ -250,7 +248,7 @@ public sealed class ClickUpProvider(
                 {
                     // This reference is not cached, so the next call tries to fetch the task
                     // again.
-                    var placeLoc = entry.TaskLocation;
+                    var entryLocation = entry.TaskLocation;
                     task = new TaskRef
                     {
                         Id = remoteTaskId,
@@ -260,12 +258,12 @@ public sealed class ClickUpProvider(
                         Status = entry.Task?.Status?.Status,
                         Location = new TaskLocation
                         {
-                            SpaceId = placeLoc?.SpaceId?.Value,
-                            SpaceName = placeLoc?.SpaceName ?? (placeLoc?.SpaceId is { } sid && _spaceNames.TryGetValue(sid.Value, out var known) ? known : null),
-                            FolderId = placeLoc?.FolderId?.Value,
-                            FolderName = placeLoc?.FolderName,
-                            ListId = placeLoc?.ListId?.Value,
-                            ListName = placeLoc?.ListName,
+                            SpaceId = entryLocation?.SpaceId?.Value,
+                            SpaceName = entryLocation?.SpaceName ?? (entryLocation?.SpaceId is { } sid && _spaceNames.TryGetValue(sid.Value, out var known) ? known : null),
+                            FolderId = entryLocation?.FolderId?.Value,
+                            FolderName = entryLocation?.FolderName,
+                            ListId = entryLocation?.ListId?.Value,
+                            ListName = entryLocation?.ListName,
                         },
                         AccountId = AccountId,
                     };

@@ -37,7 +37,7 @@ public static class CsvExporter
             var span = entry.Duration(reference);
             // Formatted invariantly and then '.' is swapped for ',', so the output ignores the
             // current culture. 1 h 30 min gives "1,50".
-            var oreg = (span.TotalSeconds / 3600.0).ToString("F2", inv).Replace('.', ',');
+            var hours = (span.TotalSeconds / 3600.0).ToString("F2", inv).Replace('.', ',');
             var loc = entry.Task.Location;
             string[] fields =
             {
@@ -45,7 +45,7 @@ public static class CsvExporter
                 Time(entry.Start),
                 entry.End != null ? Time(entry.End.Value) : "",
                 DurationFormat.Clock(span, seconds: true),
-                oreg,
+                hours,
                 loc.ClientName(level),
                 loc.SpaceName ?? "",
                 loc.FolderName ?? "",

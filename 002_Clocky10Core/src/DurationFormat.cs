@@ -58,7 +58,7 @@ public static class DurationFormat
     private static long TotalSeconds(TimeSpan t)
     {
         // Zero and negative spans give 0, and fractions are cut, so 59.9 s counts as 59.
-        if (!(t > TimeSpan.Zero)) return 0;
+        if (t <= TimeSpan.Zero) return 0;
         return (long)t.TotalSeconds;
     }
 }

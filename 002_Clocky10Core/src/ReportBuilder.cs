@@ -160,10 +160,10 @@ public static class ReportBuilder {
                 var day = calendarLocal.DayInterval(from);
                 var upto = day.End < until ? day.End : until;
                 var key = (day.Start, clientKey);
-                var seconds = upto - from;
+                var timeInDay = upto - from;
                 byDay[key] = byDay.TryGetValue(key, out var existingDay)
-                    ? (existingDay.Name, existingDay.Time + seconds)
-                    : (clientName, seconds);
+                    ? (existingDay.Name, existingDay.Time + timeInDay)
+                    : (clientName, timeInDay);
                 from = upto;
             }
         }

@@ -114,7 +114,7 @@ public sealed record TaskLocation
     };
 
     /// <summary>«{Space} › {Folder} › {List}» para el detalle del historial; vacío sin nada.</summary>
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public string Breadcrumb => string.Join(" › ", new[] { SpaceName, FolderName, ListName }.Where(s => s != null));
 }
 
