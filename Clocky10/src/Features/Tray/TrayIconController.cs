@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Drawing;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -14,8 +15,6 @@ using Microsoft.Win32;
 using Color = System.Drawing.Color;
 using Icon = System.Drawing.Icon;
 using SymbolRegular = Wpf.Ui.Controls.SymbolRegular;
-using LC = System.Globalization.CultureInfo;
-using UI = Clocky10.Support.UiThread;
 
 namespace Clocky10.Features.Tray;
 
@@ -116,10 +115,10 @@ public sealed class TrayIconController : IDisposable
                 UpdateIcon();
                 // A reminder about the previous task no longer applies once the counter moves to
                 // another one.
-                string? task = _env.Tracker.Current?.Task.Id;
-                if (task != _lastTaskId)
+                string? taskId = _env.Tracker.Current?.Task.Id;
+                if (taskId != _lastTaskId)
                 {
-                    _lastTaskId = task;
+                    _lastTaskId = taskId;
                     if (IsReminderVisible) CloseBubble();
                 }
                 break;
@@ -131,11 +130,11 @@ public sealed class TrayIconController : IDisposable
     }
 
     private void OnSystemPreferenceChanged(
-        object sender, Microsoft.Win32.UserPreferenceChangedEventArgs e)
+        object sender, UserPreferenceChangedEventArgs e)
     {
-        if (e.Category is Microsoft.Win32.UserPreferenceCategory.General
-            or Microsoft.Win32.UserPreferenceCategory.Color
-            or Microsoft.Win32.UserPreferenceCategory.VisualStyle)
+        if (e.Category is UserPreferenceCategory.General
+            or UserPreferenceCategory.Color
+            or UserPreferenceCategory.VisualStyle)
             Application.Current?.Dispatcher.BeginInvoke(
                 () => { _iconKey = null; UpdateIcon(); });
     }
@@ -167,7 +166,7 @@ public sealed class TrayIconController : IDisposable
     /// </summary>
     private void UpdateIcon()
     {
-        bool on = _env.Tracker.IsRunning;
+        bool running = _env.Tracker.IsRunning;
         ClickUpAccount? account = ShownAccount;
 
         bool light = TrayIconRenderer.TaskbarIsLight();
@@ -175,12 +174,12 @@ public sealed class TrayIconController : IDisposable
 
         // ColorIndex is part of the key, so recolouring an account rebuilds the icon even when its
         // id stays the same.
-        string key = $"{on}|{account?.Id}-{account?.ColorIndex}|{light}|{iconSize}";
+        string key = $"{running}|{account?.Id}-{account?.ColorIndex}|{light}|{iconSize}";
         // Handlers that must force a rebuild set _iconKey to null, so the next key never matches.
         if (key != _iconKey)
         {
             _iconKey = key;
-            var icon = TrayIconRenderer.Render(on, account is not null ? Design.ColorFor(account) : null, light, iconSize);
+            var icon = TrayIconRenderer.Render(running, account is not null ? Design.ColorFor(account) : null, light, iconSize);
             // The new icon is handed to the taskbar before the old one is disposed, so the taskbar
             // never holds a disposed icon.
             _icon.Icon = icon;
@@ -290,7 +289,7 @@ public sealed class TrayIconController : IDisposable
         _menu.Items.Add(Item("Salir de Clocky10", () => Application.Current.Shutdown()));
     }
 
-    private static MenuItem Item(string title, System.Action action, string? gesture = null)
+    private static MenuItem Item(string title, Action action, string? gesture = null)
     {
         var item = new MenuItem { Header = title };
         if (gesture != null) item.InputGestureText = gesture;
@@ -322,7 +321,7 @@ public sealed class TrayIconController : IDisposable
     /// <summary>A manual sync: refreshes all the data and polls the running counter at once.</summary>
     private void Sync()
     {
-        UI.Forget(_env.Repo.RefreshAllAsync(), "sincronizar");
+        UiThread.Forget(_env.Repo.RefreshAllAsync(), "sincronizar");
         _env.Sync.PollNow();
     }
 
@@ -333,7 +332,7 @@ public sealed class TrayIconController : IDisposable
         if (task == null) return;
         _env.Tracker.Stop(null, ChangeCause.Local);
         CloseMain();
-        UI.Forget(CompleteAsync(task), "completar");
+        UiThread.Forget(CompleteAsync(task), "completar");
     }
 
     private async Task CompleteAsync(TaskRef task)
@@ -351,9 +350,9 @@ public sealed class TrayIconController : IDisposable
             if (reopened != null)
             {
                 ActivityLog.Write("  reabierta por ClickUp (periódica), vence "
-                    + (reopened.DueDate?.ToString("O", LC.InvariantCulture) ?? "sin fecha"));
+                    + (reopened.DueDate?.ToString("O", CultureInfo.InvariantCulture) ?? "sin fecha"));
                 string when = reopened.DueDate is { } due
-                    ? " · vuelve el " + due.ToLocalTime().ToString("d MMM", LC.CurrentCulture).Replace(".", "")
+                    ? " · vuelve el " + due.ToLocalTime().ToString("d MMM", CultureInfo.CurrentCulture).Replace(".", "")
                     : "";
                 ShowToast("Completada (periódica)" + when + ": " + task.Name, ReopenedGlyph, important: true);
                 return;
@@ -378,7 +377,7 @@ public sealed class TrayIconController : IDisposable
         _env.Tracker.Discard(ChangeCause.Local);
         CloseMain();
         // Once the panel has closed, so that the toast does not land on top of it.
-        UI.After(TimeSpan.FromMilliseconds(250), () => ShowToast(
+        UiThread.After(TimeSpan.FromMilliseconds(250), () => ShowToast(
             "Descartado: " + DurationFormat.Short(entry.Duration(null)) + " de " + entry.Task.Name,
             DiscardedGlyph,
             false));
@@ -404,7 +403,7 @@ public sealed class TrayIconController : IDisposable
         // more than two minutes old.
         if (_env.Repo.LastRefresh is not { } last
             || DateTimeOffset.Now - last > TimeSpan.FromMinutes(2))
-            UI.Forget(_env.Repo.RefreshAsync(), "refrescar");
+            UiThread.Forget(_env.Repo.RefreshAsync(), "refrescar");
 
         Panel.ShowPanel();
     }
@@ -426,7 +425,7 @@ public sealed class TrayIconController : IDisposable
                 CloseBubble();
                 // The delay lets the bubble finish closing. ShowMain would otherwise still find
                 // the reminder visible and only shake it.
-                UI.After(TimeSpan.FromMilliseconds(150), () => ShowMain());
+                UiThread.After(TimeSpan.FromMilliseconds(150), () => ShowMain());
             },
             () => { _env.Tracker.Stop(null, ChangeCause.Local); CloseBubble(); },
             () => { CloseBubble(); CompleteCurrent(); },
@@ -462,7 +461,7 @@ public sealed class TrayIconController : IDisposable
             CloseMain();
             // The retry goes through the same checks, so a reminder shown in the meantime still
             // suppresses the toast.
-            UI.After(TimeSpan.FromMilliseconds(200), () => ShowToast(text, symbol, important));
+            UiThread.After(TimeSpan.FromMilliseconds(200), () => ShowToast(text, symbol, important));
             return;
         }
         // Important toasts stay up 8 s, others 4 s.
@@ -494,7 +493,7 @@ public sealed class TrayIconController : IDisposable
 /// </summary>
 internal static class TrayIconRenderer
 {
-    private const int SmCxSmIcon = 49;
+    private const int SM_CXSMICON = 49;
 
     /// <summary>
     /// Whether the taskbar is light, read from the registry value the system uses for its own
@@ -504,7 +503,7 @@ internal static class TrayIconRenderer
     {
         try
         {
-            using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
+            using var key = Registry.CurrentUser.OpenSubKey(
                 @"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize");
             // A missing key or value, or any value other than 1, counts as a dark taskbar.
             return key?.GetValue("SystemUsesLightTheme") is int v && v == 1;
@@ -522,13 +521,13 @@ internal static class TrayIconRenderer
     /// </summary>
     public static int IconSize()
     {
-        int size = Native.GetSystemMetrics(SmCxSmIcon);
+        int size = Native.GetSystemMetrics(SM_CXSMICON);
         try
         {
             double scale = TrayPlacement.Primary().Scale;
             // The metric is asked for at the primary monitor's DPI: a scale of 1.5 asks for 144
             // DPI.
-            int forDpi = Native.GetSystemMetricsForDpi(SmCxSmIcon, (uint)Math.Round(96d * scale));
+            int forDpi = Native.GetSystemMetricsForDpi(SM_CXSMICON, (uint)Math.Round(96d * scale));
             if (forDpi > 0) size = forDpi;
         }
         catch (EntryPointNotFoundException) { }  // older systems keep the unscaled metric
@@ -553,7 +552,7 @@ internal static class TrayIconRenderer
             float stroke = Math.Max(1.25f, s / 12f);   // the glyph's stroke has to survive 16 px
             float cx = s / 2f, cy = s * 0.56f;          // the center, below midpoint: room for the winder
             float r = s * 0.36f;
-            var face_rect = new System.Drawing.RectangleF(cx - r, cy - r, 2f * r, 2f * r);
+            var faceRect = new System.Drawing.RectangleF(cx - r, cy - r, 2f * r, 2f * r);
 
             using (var winder = new SolidBrush(face))
             {
@@ -577,7 +576,7 @@ internal static class TrayIconRenderer
             if (running)
             {
                 using var clockFace = new SolidBrush(face);
-                g.FillEllipse(clockFace, face_rect);
+                g.FillEllipse(clockFace, faceRect);
                 using var hand = new Pen(rim, stroke)
                 {
                     StartCap = System.Drawing.Drawing2D.LineCap.Round,
@@ -592,10 +591,10 @@ internal static class TrayIconRenderer
                 // At rest, the same face is only outlined, with the hand in the face's colour.
                 using var outline = new Pen(face, stroke);
                 // A pen is centred on its path, so shrinking the ellipse by one stroke keeps the
-                // outline inside face_rect, the same area as the filled face.
+                // outline inside faceRect, the same area as the filled face.
                 float inset = stroke / 2f;
-                g.DrawEllipse(outline, face_rect.X + inset, face_rect.Y + inset,
-                    face_rect.Width - stroke, face_rect.Height - stroke);
+                g.DrawEllipse(outline, faceRect.X + inset, faceRect.Y + inset,
+                    faceRect.Width - stroke, faceRect.Height - stroke);
                 using var hand = new Pen(face, stroke)
                 {
                     StartCap = System.Drawing.Drawing2D.LineCap.Round,
