@@ -6,7 +6,7 @@ using System.Windows.Input;
 namespace Clocky10.Features.Panel;
 
 /// <summary>
-/// El panel de tareas: el buscador, la lista de filas y el cuadro de anotaciones.
+/// El panel de tareas: el buscador, la lista de filas y el campo de la hora de inicio.
 /// </summary>
 public partial class MainPanelView : UserControl
 {
@@ -14,7 +14,7 @@ public partial class MainPanelView : UserControl
     {
         InitializeComponent();
 
-        // Al perder el foco, el cuadro de anotaciones guarda su texto.
+        // Al perder el foco, el campo de la hora de inicio se reescribe como HH:mm.
         DraftBox.LostKeyboardFocus += (_, _) => Model?.WriteDraftText();
     }
 
@@ -35,7 +35,7 @@ public partial class MainPanelView : UserControl
     }
 
     /// <summary>
-    /// Mueve el foco al cuadro de anotaciones y deja todo su texto seleccionado, para sustituirlo
+    /// Mueve el foco al campo de la hora de inicio y deja todo su texto seleccionado, para sustituirlo
     /// escribiendo o reaprovecharlo con Ctrl+C / Ctrl+X.
     /// </summary>
     public void FocusDraft()
@@ -45,7 +45,7 @@ public partial class MainPanelView : UserControl
         DraftBox.SelectAll();
     }
 
-    /// <summary>Si el foco está en el cuadro de anotaciones.</summary>
+    /// <summary>Si el foco está en el campo de la hora de inicio.</summary>
     public bool IsDraftFocused => DraftBox.IsKeyboardFocusWithin;
 
     /// <summary>
@@ -78,7 +78,7 @@ public partial class MainPanelView : UserControl
         var pos = e.GetPosition(this);
         // _lastMouse starts as null, so the first move always hovers. Afterwards an event at the
         // same position is ignored.
-        if (_lastMouse is { } last && last == pos)
+        if (_lastMouse == pos)
         {
             return;
         }

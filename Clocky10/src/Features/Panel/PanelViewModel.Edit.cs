@@ -1,9 +1,6 @@
 using Clocky10.Core;
 using CommunityToolkit.Mvvm.Input;
-using System;
 using System.Globalization;
-using System.Linq;
-using System.Threading.Tasks;
 
 namespace Clocky10.Features.Panel;
 

@@ -1,10 +1,6 @@
 using Clocky10.Core;
 using Clocky10.Services;
 using CommunityToolkit.Mvvm.Input;
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading.Tasks;
 
 namespace Clocky10.Features.Panel;
 

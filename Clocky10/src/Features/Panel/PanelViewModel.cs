@@ -171,7 +171,7 @@ public sealed partial class PanelViewModel : ObservableObject
     /// keeps the account badge hidden in every other case.
     /// </summary>
     private ClickUpAccount? CurrentAccount =>
-        _accounts.HasSeveral && _tracker.Current is { } e && e.Task?.Source == TaskSource.ClickUp
+        _accounts.HasSeveral && _tracker.Current is { } e && e.Task.Source == TaskSource.ClickUp
             ? _accounts.Account(e.Task.AccountId)
             : null;
 
@@ -350,7 +350,7 @@ public sealed partial class PanelViewModel : ObservableObject
         // Normal.
         if (id != _headerEntryId)
         {
-            _headerEntryId = _tracker.Current?.Id;
+            _headerEntryId = id;
             if (HeaderMode != HeaderMode.Normal) HeaderMode = HeaderMode.Normal;
         }
         foreach (var p in HeaderProperties) OnPropertyChanged(p);
