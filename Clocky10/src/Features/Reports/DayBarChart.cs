@@ -63,11 +63,10 @@ public sealed class DayBarChart : FrameworkElement
     /// <summary>Eje a la izquierda, anchura útil y ancho de cada día en píxeles de maqueta.</summary>
     private (double axis, double plotWidth, double cellWidth) Layout(int count)
     {
-        var axisWidth = AxisWidth;
         // At least 1 px, so zero width or zero days never divides by zero.
-        var plotWidth = Math.Max(1, ActualWidth - axisWidth);
+        var plotWidth = Math.Max(1, ActualWidth - AxisWidth);
         var cellWidth = plotWidth / Math.Max(1, count);
-        return (axisWidth, plotWidth, cellWidth);
+        return (AxisWidth, plotWidth, cellWidth);
     }
 
     protected override void OnRender(DrawingContext dc)
@@ -79,7 +78,7 @@ public sealed class DayBarChart : FrameworkElement
         var textBrush = Resource("TextFillColorSecondaryBrush", Brushes.Gray);
         var gridPen = new Pen(Resource("DividerStrokeColorDefaultBrush", Brushes.LightGray), 1);
         gridPen.Freeze();
-        var dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
+        var pixelsPerDip = VisualTreeHelper.GetDpi(this).PixelsPerDip;
         var culture = CultureInfo.CurrentCulture;
         var typeface = new Typeface(SystemFonts.MessageFontFamily,
             FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
@@ -104,9 +103,8 @@ public sealed class DayBarChart : FrameworkElement
         var step = max <= 4 ? 1 : max <= 8 ? 2 : max <= 20 ? 4 : Math.Ceiling(max / 5);
         var top = Math.Ceiling(max / step) * step;
 
-        const double topPadding = TopPadding;
         var baseline = ActualHeight - LabelHeight;
-        var height = Math.Max(1, baseline - topPadding);
+        var height = Math.Max(1, baseline - TopPadding);
 
         var (axis, plotWidth, cellWidth) = Layout(data.Days.Count);
 
@@ -118,7 +116,7 @@ public sealed class DayBarChart : FrameworkElement
             var y = Math.Round(baseline - v / top * height) + 0.5;
             dc.DrawLine(gridPen, new Point(axis, y), new Point(axis + plotWidth, y));
             var label = new FormattedText(v.ToString("0", culture) + " h", culture,
-                FlowDirection.LeftToRight, typeface, 11, textBrush, dpi);
+                FlowDirection.LeftToRight, typeface, 11, textBrush, pixelsPerDip);
             dc.DrawText(label, new Point(axis - 6 - label.Width, y - label.Height / 2));
         }
 
@@ -129,14 +127,14 @@ public sealed class DayBarChart : FrameworkElement
         foreach (var b in data.Buckets.OrderBy(b => b.ClientName, StringComparer.CurrentCulture))
         {
             if (!dayIndex.TryGetValue(cal.StartOfDay(b.Day), out var i)) continue;
-            var px = b.Time.TotalHours;
+            var hours = b.Time.TotalHours;
             var y0 = baseline - drawn[i] / top * height;
-            var y1 = baseline - (drawn[i] + px) / top * height;
-            drawn[i] += px;
+            var y1 = baseline - (drawn[i] + hours) / top * height;
+            drawn[i] += hours;
             var x = axis + cellWidth * i + (cellWidth - barWidth) / 2;
             // At least 0.5 px high so very short buckets stay visible.
             var rect = new Rect(x, y1, barWidth, Math.Max(0.5, y0 - y1));
-            dc.DrawRoundedRectangle((Brush)Design.BrushFor(b.ClientKey), null, rect, 2, 2);
+            dc.DrawRoundedRectangle(Design.BrushFor(b.ClientKey), null, rect, 2, 2);
         }
 
         // Día ("Lun 4") bajo cada barra; cuando la columna es demasiado
@@ -145,7 +143,7 @@ public sealed class DayBarChart : FrameworkElement
         for (var i = 0; i < data.Days.Count; i += labelStep)
         {
             var text = new FormattedText(DayLabel(data.Days[i], culture), culture,
-                FlowDirection.LeftToRight, typeface, 11, textBrush, dpi);
+                FlowDirection.LeftToRight, typeface, 11, textBrush, pixelsPerDip);
             var x = axis + cellWidth * i + cellWidth / 2 - text.Width / 2;
             // Keeps the first label from running left of the axis.
             dc.DrawText(text, new Point(Math.Max(axis - 4, x), baseline + 5));

@@ -35,12 +35,12 @@ public sealed partial class EntryEditorViewModel : ObservableObject
         var start = entry?.Start ?? now.AddHours(-1);
         var end = entry?.End ?? now;
         _taskId = entry?.Task.Id ?? Tasks.FirstOrDefault()?.Id;
-        var ls = _cal.ToLocal(start);
-        var le = _cal.ToLocal(end);
-        _startDate = ls.Date;
-        _startTime = ls.ToString("HH:mm", CultureInfo.InvariantCulture);
-        _endDate = le.Date;
-        _endTime = le.ToString("HH:mm", CultureInfo.InvariantCulture);
+        var localStart = _cal.ToLocal(start);
+        var localEnd = _cal.ToLocal(end);
+        _startDate = localStart.Date;
+        _startTime = localStart.ToString("HH:mm", CultureInfo.InvariantCulture);
+        _endDate = localEnd.Date;
+        _endTime = localEnd.ToString("HH:mm", CultureInfo.InvariantCulture);
         if (entry is not null)
         {
             IsRunning = entry.IsRunning;

@@ -1,4 +1,5 @@
 using System.Windows;
+using Clocky10.Core;
 using Wpf.Ui.Appearance;
 using Wpf.Ui.Controls;
 
@@ -7,7 +8,7 @@ namespace Clocky10.Features.Reports;
 /// <summary>Ventana del editor de registros (crear/editar).</summary>
 public partial class EntryEditorWindow : FluentWindow
 {
-    public EntryEditorWindow(AppEnvironment env, Clocky10.Core.TimeEntry? entry)
+    public EntryEditorWindow(AppEnvironment env, TimeEntry? entry)
     {
         var vm = new EntryEditorViewModel(env, entry);
         // Save and Delete close the window through this handler.

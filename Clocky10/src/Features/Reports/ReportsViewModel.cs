@@ -27,7 +27,7 @@ public sealed partial class ReportsViewModel : ObservableObject, IDisposable
     private readonly ReportsActions _actions;
 
     private Report _report;
-    private string? _selectedClient;
+    private string? _selectedClientKey;
     private int _ticks;
     private int _taskCount;
 
@@ -111,7 +111,7 @@ public sealed partial class ReportsViewModel : ObservableObject, IDisposable
     {
         get
         {
-            var key = _selectedClient;
+            var key = _selectedClientKey;
             if (key is null) return null;
             return _report.ByClient.FirstOrDefault(s => s.Id == key)?.Name;
         }
@@ -124,7 +124,7 @@ public sealed partial class ReportsViewModel : ObservableObject, IDisposable
     {
         if (slice is null) return;
         // Clicking the already selected client clears the filter.
-        _selectedClient = _selectedClient == slice.Id ? null : slice.Id;
+        _selectedClientKey = _selectedClientKey == slice.Id ? null : slice.Id;
         RebuildBreakdowns();
         RebuildEntries();
     }
@@ -198,8 +198,8 @@ public sealed partial class ReportsViewModel : ObservableObject, IDisposable
         _report = Build();
         // A client selected before the rebuild may have no time in the new report, so the
         // selection is dropped rather than filtering to an empty list.
-        if (_selectedClient is { } key &&
-            _report.ByClient.All(s => s.Id != key)) _selectedClient = null;
+        if (_selectedClientKey is { } key &&
+            _report.ByClient.All(s => s.Id != key)) _selectedClientKey = null;
         RefreshSummary();
         RebuildBreakdowns();
         RebuildEntries();
@@ -225,7 +225,7 @@ public sealed partial class ReportsViewModel : ObservableObject, IDisposable
         var clientMax = r.ByClient.Count > 0 ? r.ByClient[0].Time : TimeSpan.Zero;
         ClientSlices.Clear();
         foreach (var s in r.ByClient)
-            ClientSlices.Add(new SliceItem(s, Design.BrushFor(s.Id), Ratio(s.Time, clientMax), s.Id == _selectedClient));
+            ClientSlices.Add(new SliceItem(s, Design.BrushFor(s.Id), Ratio(s.Time, clientMax), s.Id == _selectedClientKey));
 
         var taskSource = TaskSlicesFor(r);
         // The count covers every task, not just the shown rows, so "Mostrar las N tareas" names
@@ -255,7 +255,7 @@ public sealed partial class ReportsViewModel : ObservableObject, IDisposable
     /// of the whole report total.</summary>
     private List<ReportSlice> TaskSlicesFor(Report r)
     {
-        if (_selectedClient is null) return [.. r.ByTask];
+        if (_selectedClientKey is null) return [.. r.ByTask];
         var entries = FilteredEntries();
         // Each fraction is a share of the whole report, not of the client. A 2h task in a 10h
         // report is 0.2 even when its client has only 4h.
@@ -291,7 +291,7 @@ public sealed partial class ReportsViewModel : ObservableObject, IDisposable
     /// client is selected.</summary>
     private List<TimeEntry> FilteredEntries()
     {
-        var key = _selectedClient;
+        var key = _selectedClientKey;
         return key is null ? [.. _report.Entries] : [.. _report.Entries.Where(e => e.Task.Location.ClientKey(Level) == key)];
     }
 
@@ -327,8 +327,7 @@ public sealed partial class ReportsViewModel : ObservableObject, IDisposable
             var (lo, hi) = a < b ? (a, b) : (b, a);
             // The end is exclusive, one local midnight past the last day. Picking the 3rd to the
             // 5th covers the 3rd at 00:00 up to the 6th at 00:00.
-            var hiNext = hi.AddDays(1);
-            return new DateInterval(cal.FromLocal(lo), cal.FromLocal(hiNext));
+            return new DateInterval(cal.FromLocal(lo), cal.FromLocal(hi.AddDays(1)));
         }
     }
 
@@ -355,7 +354,7 @@ public sealed partial class ReportsViewModel : ObservableObject, IDisposable
     private void OnSettingsChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName != nameof(AppSettings.ClientLevel)) return;
-        _selectedClient = null; // keys are level-specific; can't carry one across
+        _selectedClientKey = null; // keys are level-specific; can't carry one across
         RebuildAll();
     }
 
@@ -363,7 +362,7 @@ public sealed partial class ReportsViewModel : ObservableObject, IDisposable
     {
         // Client keys seen under the old period may not exist in the new one, so the selection is
         // cleared.
-        _selectedClient = null;
+        _selectedClientKey = null;
         RebuildAll();
     }
 
