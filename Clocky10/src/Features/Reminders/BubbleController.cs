@@ -11,7 +11,7 @@ public sealed class BubbleController
     public event Action? Closed;
 
     private BubbleWindow? _window;
-    private IDisposable? _content;
+    private IDisposable? _contentModel;
     private DispatcherTimer? _dismissTimer, _shakeTimer;
 
     public bool IsShown => _window is { IsVisible: true };
@@ -25,7 +25,7 @@ public sealed class BubbleController
         _window = window;
         // The controller owns the content's DataContext when it is IDisposable and disposes it
         // after the window goes.
-        _content = content.DataContext as IDisposable;
+        _contentModel = content.DataContext as IDisposable;
         window.Present();
         // A null, zero or negative timeout leaves the bubble open until Close is called.
         if (dismissAfter is { } timeout && timeout > TimeSpan.Zero)
@@ -73,11 +73,11 @@ public sealed class BubbleController
         // _window is cleared before Closed fires, so handlers see IsShown as false and a
         // re-entrant Close returns early.
         _window = null;
-        var content = _content;
-        _content = null;
+        var model = _contentModel;
+        _contentModel = null;
         Closed?.Invoke();
-        // The content is captured locally because _content is already cleared. It is disposed only
-        // after the fade ends.
-        window.Dismiss(animated, () => content?.Dispose());
+        // The content model is captured locally because _contentModel is already cleared. It is
+        // disposed only after the fade ends.
+        window.Dismiss(animated, () => model?.Dispose());
     }
 }

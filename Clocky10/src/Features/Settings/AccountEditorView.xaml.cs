@@ -104,7 +104,7 @@ public partial class AccountEditorView : UserControl
         {
             Process.Start(new ProcessStartInfo("https://app.clickup.com/settings/apps") { UseShellExecute = true });
         }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
+        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
         {
             ActivityLog.Write($"abrir ayuda del token → ERROR {ex.Message}");
         }

@@ -17,7 +17,7 @@ public sealed partial class AccountEditorViewModel : ObservableObject, IDisposab
     private bool _settingName;
 
     /// <summary>La limpieza del PasswordBox, que es ajena al modelo.</summary>
-    public event System.Action? ClearTokenRequested;
+    public event Action? ClearTokenRequested;
 
     /// <summary>
     /// The account is looked up by id on every read, so the form needs no reload when the store
@@ -58,9 +58,9 @@ public sealed partial class AccountEditorViewModel : ObservableObject, IDisposab
 
     // ---- Nombre ---------------------------------------------------------------
 
-    [ObservablePropertyAttribute] private string _name;
+    [ObservableProperty] private string _name;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(TokenHint), nameof(HasTokenHint), nameof(TokenHintIsWarning))]
     [NotifyCanExecuteChangedFor(nameof(ConnectCommand))]
     private string _token = "";
@@ -112,10 +112,10 @@ public sealed partial class AccountEditorViewModel : ObservableObject, IDisposab
     public string ConnectedTitle => $"Conectado como {Account?.UserName ?? "—"}";
     public string ConnectedSubtitle => Account?.TeamName ?? "";
 
-    [ObservablePropertyAttribute][NotifyCanExecuteChangedFor(nameof(ConnectCommand))]
+    [ObservableProperty][NotifyCanExecuteChangedFor(nameof(ConnectCommand))]
     private bool _isConnecting;
-    [ObservablePropertyAttribute] private string? _error;
-    [ObservablePropertyAttribute] private bool _loadingSpaces;
+    [ObservableProperty] private string? _error;
+    [ObservableProperty] private bool _loadingSpaces;
     /// <summary>
     /// This caches whether the store holds a token. IsConnected needs both this and a team, and it
     /// is only updated in Refresh, ConnectAsync and Disconnect.
@@ -165,7 +165,7 @@ public sealed partial class AccountEditorViewModel : ObservableObject, IDisposab
             if (teams.Count == 1 || account.TeamId is null) {
                 // With no team stored yet, the first workspace is taken even if there are several.
                 // An empty list only signals the connection change.
-                if (_loadedTeams.FirstOrDefault() is { } only) SelectTeam(only);
+                if (_loadedTeams.FirstOrDefault() is { } first) SelectTeam(first);
                 // El token ya está dentro: el repositorio registra la cuenta y la sincroniza.
                 // Sin esto, conectar por primera vez (segunda cuenta en adelante) no importa nada.
                 else _env.ClickUpConnectionChanged();

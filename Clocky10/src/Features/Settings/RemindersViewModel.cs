@@ -63,7 +63,7 @@ public sealed partial class RemindersViewModel : ObservableObject, System.IDispo
     public void Dispose() => Settings.PropertyChanged -= OnSettingsChanged;
 
     /// <summary>
-    /// Whole hours from 60 on; for example 90 gives "1,5 horas", 120 gives "2 horas", 45 gives "45
+    /// Hours from 60 on; for example 90 gives "1,5 horas", 120 gives "2 horas", 45 gives "45
     /// minutos".
     /// </summary>
     internal static string IntervalLabel(int m) => m switch
@@ -72,7 +72,7 @@ public sealed partial class RemindersViewModel : ObservableObject, System.IDispo
         1 => "1 minuto",
         < 60 => $"{m} minutos",
         60 => "1 hora",
-        _ => Decimal(m / 60.0) + " horas",
+        _ => CommaDecimal(m / 60.0) + " horas",
     };
 
     /// <summary>
@@ -83,7 +83,7 @@ public sealed partial class RemindersViewModel : ObservableObject, System.IDispo
         0 => "Nunca",
         < 60 => $"{s} segundos",
         60 => "1 minuto",
-        _ => Decimal(s / 60.0) + " minutos",
+        _ => CommaDecimal(s / 60.0) + " minutos",
     };
 
     /// <summary>
@@ -94,7 +94,7 @@ public sealed partial class RemindersViewModel : ObservableObject, System.IDispo
 
     // Decimal con coma al estilo español: CA1305 obliga el culture explícito y
     // InvariantCulture da punto.
-    private static string Decimal(double value)
+    private static string CommaDecimal(double value)
         => value.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)
             .Replace('.', ',');
 }
