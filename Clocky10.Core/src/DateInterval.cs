@@ -1,5 +1,3 @@
-using System;
-
 namespace Clocky10.Core;
 
 public readonly record struct DateInterval(DateTimeOffset Start, DateTimeOffset End)

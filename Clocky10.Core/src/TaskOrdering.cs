@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-
 namespace Clocky10.Core;
 
 public static class TaskOrdering

@@ -1,16 +1,7 @@
-using System;
-using System.Diagnostics;
-using System.Linq;
-using System.Runtime.InteropServices;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using Clocky10.Features.Panel;
-using Clocky10.Features.Tray;
-using Clocky10.Services;
 using Clocky10.Support;
 using Wpf.Ui.Appearance;
-using Wpf.Ui.Controls;
 
 namespace Clocky10;
 

@@ -1,11 +1,8 @@
-using System;
-using System.Threading.Tasks;
 using Clocky10.Core;
 using Clocky10.Features.Panel;
 using Clocky10.Features.Tray;
 using Clocky10.Services;
 using Clocky10.Support;
-using Wpf.Ui.Appearance;
 using Wpf.Ui.Controls;
 
 namespace Clocky10;

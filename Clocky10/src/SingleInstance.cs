@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Threading;
 using System.Windows.Threading;
 using Clocky10.Support;
 

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Clocky10.Core;

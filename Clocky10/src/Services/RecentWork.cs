@@ -1,4 +1,3 @@
-using System;
 using Clocky10.Core;
 
 namespace Clocky10.Services;

@@ -1,4 +1,3 @@
-using System;
 using System.Windows.Threading;
 using Clocky10.Core;
 using Clocky10.Support;

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Windows.Threading;
 using Clocky10.Core;
 using CommunityToolkit.Mvvm.ComponentModel;

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Clocky10.Core;
 
 namespace Clocky10.Services;

@@ -1,5 +1,4 @@
 using Clocky10.Core;
-using Clocky10.Services;
 using CommunityToolkit.Mvvm.Input;
 
 namespace Clocky10.Features.Panel;

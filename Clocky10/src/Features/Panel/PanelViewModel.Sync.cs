@@ -1,4 +1,3 @@
-using Clocky10.Core;
 using Clocky10.Services;
 using System.ComponentModel;
 

@@ -1,6 +1,5 @@
 using System.Media;
 using System.Windows;
-using System.Windows.Media.Animation;
 using System.Windows.Threading;
 
 namespace Clocky10.Features.Reminders;

@@ -1,7 +1,4 @@
-using System.Windows;
 using System.Windows.Controls;
-using Clocky10.Services;
-using Wpf.Ui.Controls;
 
 namespace Clocky10.Features.Reminders;
 

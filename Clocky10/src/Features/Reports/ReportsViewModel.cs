@@ -9,7 +9,6 @@ using Clocky10.Services;
 using Clocky10.Support;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Wpf.Ui.Controls;
 
 namespace Clocky10.Features.Reports;
 

@@ -1,6 +1,4 @@
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
 using Clocky10.Core;
 using Clocky10.Support;
 using Wpf.Ui.Appearance;

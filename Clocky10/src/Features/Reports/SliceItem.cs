@@ -1,9 +1,6 @@
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media;
 using Clocky10.Core;
-using Wpf.Ui.Appearance;
-using Wpf.Ui.Controls;
 
 namespace Clocky10.Features.Reports;
 

@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using Clocky10.Core;
 namespace Clocky10.Features.Settings;
 public partial class RemindersPane : UserControl
 {

@@ -1,4 +1,3 @@
-using Clocky10.Core;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Wpf.Ui.Controls;
 namespace Clocky10.Features.Settings;
