@@ -38,15 +38,15 @@ public sealed class AppEnvironment : IDisposable
     {
         // Order matters. Settings feeds Accounts, Repo, Sync and Reminders, and Store must exist
         // before Tracker wraps it.
-        Settings = new AppSettings(null);
-        Accounts = new AccountStore(Settings, null);
-        Store = new JsonEntryStore((string?)null, "entries.json");
+        Settings = new AppSettings();
+        Accounts = new AccountStore(Settings);
+        Store = new JsonEntryStore(null, "entries.json");
 
         Tracker = new TimeTracker(Store);
-        Repo = new TaskRepository(Settings, Accounts, null);
+        Repo = new TaskRepository(Settings, Accounts);
         Sync = new ClickUpSyncService(Settings, Tracker, Repo);
         Reminders = new ReminderScheduler(Settings, Tracker);
-        Hidden = new HiddenTasksService(Tracker, null);
+        Hidden = new HiddenTasksService(Tracker);
         // Windows and Tray receive this while construction is still running. Anything assigned
         // below is not yet set inside their constructors.
         Windows = new WindowManager(this);

@@ -53,12 +53,12 @@ internal sealed class SingleInstance : IDisposable
         {
             // This throws if the running copy has not created its events yet or has exited. The
             // signal is then lost without notice.
-            using var e = EventWaitHandle.OpenExisting(
+            using var handle = EventWaitHandle.OpenExisting(
                 testReminder ? TestReminderEventName : ShowEventName);
             // Este proceso tiene el primer plano; se lo cede a la instancia viva para que
             // pueda traer su ventana al frente (-1: cualquier proceso).
             Native.AllowSetForegroundWindow(-1);
-            e.Set();
+            handle.Set();
         }
         catch (WaitHandleCannotBeOpenedException)
         {
@@ -72,9 +72,9 @@ internal sealed class SingleInstance : IDisposable
     public void Listen(Dispatcher dispatcher, Action onShow, Action onTestReminder)
     {
         _waits.Add(ThreadPool.RegisterWaitForSingleObject(
-            _showEvent, (_, _) => dispatcher.BeginInvoke(onShow), null, -1, executeOnlyOnce: false));
+            _showEvent, (_, _) => dispatcher.BeginInvoke(onShow), null, Timeout.Infinite, executeOnlyOnce: false));
         _waits.Add(ThreadPool.RegisterWaitForSingleObject(
-            _testEvent, (_, _) => dispatcher.BeginInvoke(onTestReminder), null, -1, executeOnlyOnce: false));
+            _testEvent, (_, _) => dispatcher.BeginInvoke(onTestReminder), null, Timeout.Infinite, executeOnlyOnce: false));
     }
 
     public void Dispose()

@@ -73,7 +73,7 @@ public sealed class AccountStore : ObservableObject
         var account = new ClickUpAccount
         {
             Name = name,
-            ColorIndex = _accounts.NextColorIndex(Clocky10.Support.Design.AccountPalette.Count),
+            ColorIndex = _accounts.NextColorIndex(Design.AccountPalette.Count),
         };
 
         // Copy-on-write: never mutate `_accounts` in place.

@@ -45,7 +45,7 @@ public sealed class ClickUpSyncService : ObservableObject
         SchedulePolling();
         _settings.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName is "PollSeconds") SchedulePolling();
+            if (e.PropertyName is nameof(AppSettings.PollSeconds)) SchedulePolling();
         };
     }
 
@@ -140,10 +140,10 @@ public sealed class ClickUpSyncService : ObservableObject
             foreach (var r in readings)
                 if (r.Timer?.Task is { } t && t.Id == entry.Task.Id)
                 {
-                    var rt = r.Timer!;
+                    var timer = r.Timer!;
                     var task = t with { AccountId = r.Account.Id };     // this account's own copy
                     _repo.Remember(task);
-                    if (_tracker.Current?.RemoteId != rt.RemoteId) _tracker.SetRemoteId(rt.RemoteId);
+                    if (_tracker.Current?.RemoteId != timer.RemoteId) _tracker.SetRemoteId(timer.RemoteId);
                     _tracker.RefreshCurrentTask(task);                  // live clock + fresher details
                 }
 
@@ -251,11 +251,11 @@ public sealed class ClickUpSyncService : ObservableObject
 
             case TrackerEvent.Stopped { Cause: ChangeCause.Local } stopped:
                 // No quiet window when nothing goes to ClickUp, so polling carries on.
-                if (stopped.Entry.Task.Source is not TaskSource.ClickUp || _repo.Provider(stopped.Entry.Task.AccountId) is not { } providerFor) return;
+                if (stopped.Entry.Task.Source is not TaskSource.ClickUp || _repo.Provider(stopped.Entry.Task.AccountId) is not { } stoppedProvider) return;
                 _quietUntil = DateTimeOffset.Now + Quiet;
                 Run(async () =>
                 {
-                    await providerFor.StopTimerAsync();
+                    await stoppedProvider.StopTimerAsync();
                     await FixRemoteTimesAsync(stopped.Entry);      // real start/end, not when the endpoint returned
                 }, clearErrorOnSuccess: true);
                 break;
@@ -272,9 +272,9 @@ public sealed class ClickUpSyncService : ObservableObject
                     foreach (var trimmed in adjusted.Trimmed.Where(t => t.Task.Source is TaskSource.ClickUp))
                     {
                         // An entry with no end is still running and has no final times to send.
-                        if (trimmed.RemoteId is not { } id || trimmed.End is not { } teEnd
+                        if (trimmed.RemoteId is not { } id || trimmed.End is not { } end
                             || _repo.Provider(trimmed.Task.AccountId) is not { } trimmedProvider) continue;
-                        await trimmedProvider.UpdateTimesAsync(id, trimmed.Start, teEnd);
+                        await trimmedProvider.UpdateTimesAsync(id, trimmed.Start, end);
                     }
 
                     foreach (var removed in adjusted.Removed.Where(r => r.Task.Source is TaskSource.ClickUp))
@@ -287,9 +287,9 @@ public sealed class ClickUpSyncService : ObservableObject
 
             // A discarded timer never becomes time in ClickUp.
             case TrackerEvent.Discarded { Cause: ChangeCause.Local } discarded:
-                if (discarded.Entry.Task.Source is not TaskSource.ClickUp || _repo.Provider(discarded.Entry.Task.AccountId) is not { } providerForDiscard) return;
+                if (discarded.Entry.Task.Source is not TaskSource.ClickUp || _repo.Provider(discarded.Entry.Task.AccountId) is not { } discardedProvider) return;
                 _quietUntil = DateTimeOffset.Now + Quiet;
-                Run(() => providerForDiscard.DiscardTimerAsync(discarded.Entry.RemoteId), clearErrorOnSuccess: true);
+                Run(() => discardedProvider.DiscardTimerAsync(discarded.Entry.RemoteId), clearErrorOnSuccess: true);
                 break;
         }
     }

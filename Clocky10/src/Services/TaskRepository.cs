@@ -111,9 +111,9 @@ public sealed class TaskRepository : ObservableObject
         // Completions older than 45 days are dropped at load, and the smaller set is written back
         // on the next save. For example, a task completed 50 days ago disappears from CompletedAt
         // after a restart.
-        var monthAgo = DateTimeOffset.Now.AddDays(-45);
+        var cutoff = DateTimeOffset.Now.AddDays(-45);
         _completedAt = (_completedFile.Load() ?? [])
-            .Where(kv => kv.Value > monthAgo)
+            .Where(kv => kv.Value > cutoff)
             .ToDictionary(kv => kv.Key, kv => kv.Value);
 
         foreach (var a in accounts.Accounts) LoadCache(a);
@@ -364,11 +364,11 @@ public sealed class TaskRepository : ObservableObject
     {
         // Tasks that are not ClickUp tasks, or whose account is unknown, are ignored.
         if (task.Source != TaskSource.ClickUp || Accounts.Account(task.AccountId) is not { } account) return;
-        var task1 = task with { AccountId = account.Id };
+        var stamped = task with { AccountId = account.Id };
         var list = new List<TaskRef>(_remoteTasks.GetValueOrDefault(account.Id) ?? []);
-        var i = list.FindIndex(t => t.Id == task1.Id);
-        if (i >= 0) list[i] = task1;
-        else list.Insert(0, task1);
+        var i = list.FindIndex(t => t.Id == stamped.Id);
+        if (i >= 0) list[i] = stamped;
+        else list.Insert(0, stamped);
         _remoteTasks[account.Id] = list;
         SaveCache(account);
         PublishActive();

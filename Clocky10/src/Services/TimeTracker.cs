@@ -135,7 +135,7 @@ public sealed class TimeTracker : ObservableObject
         get
         {
             if (_current is not { } entry) return null;
-            return StartAdjustment.EarliestStart(entry, null, null);
+            return StartAdjustment.EarliestStart(entry);
         }
     }
 
@@ -143,11 +143,11 @@ public sealed class TimeTracker : ObservableObject
     /// Move the running task to a different start time, as planned by <see cref="StartAdjustment"/>.
     /// Other entries the move overlaps are trimmed or removed; nothing happens when the start stays the same.
     /// </summary>
-    public void AdjustStart(DateTimeOffset date)
+    public void AdjustStart(DateTimeOffset newStart)
     {
         if (_current is not { } current) return;
 
-        var result = StartAdjustment.Plan(date, current, Store.Entries, DateTimeOffset.Now, null);
+        var result = StartAdjustment.Plan(newStart, current, Store.Entries, DateTimeOffset.Now);
         // When the plan leaves the start unchanged, nothing is written and no event is raised.
         if (result.Running.Start == current.Start) return;
 
@@ -298,7 +298,7 @@ public sealed class TimeTracker : ObservableObject
 
         // For example, with the default of 10 seconds, an entry of 9 seconds is deleted and one of
         // 10 seconds is kept.
-        if (closed.Duration(null) < MinimumEntry)
+        if (closed.Duration() < MinimumEntry)
             Store.Delete(closed.Id);
         else
             Store.Upsert(closed);

@@ -31,7 +31,7 @@ internal static class TrayPlacement
     {
         // Windows puts the primary monitor's top-left corner at the origin, so (0,0) always
         // resolves to the primary monitor. The default-to-primary flag covers any other case.
-        var monitor = Native.MonitorFromPoint(new Native.POINT { X = 0, Y = 0 }, Native.MonitorDefaultToPrimary);
+        var monitor = Native.MonitorFromPoint(new Native.POINT { X = 0, Y = 0 }, Native.MONITOR_DEFAULTTOPRIMARY);
         // GetMonitorInfo needs cbSize set to the struct size before the call.
         var info = new Native.MONITORINFO { cbSize = Marshal.SizeOf<Native.MONITORINFO>() };
         Native.GetMonitorInfo(monitor, ref info);

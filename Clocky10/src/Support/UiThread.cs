@@ -1,3 +1,5 @@
+using System.Windows.Threading;
+
 namespace Clocky10.Support;
 
 /// <summary>Small helpers for running work on the UI thread.</summary>
@@ -8,7 +10,7 @@ internal static class UiThread
     {
         // DispatcherTimer binds to the calling thread's dispatcher, so call this from the UI
         // thread. The action then runs there.
-        var timer = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Normal)
+        var timer = new DispatcherTimer(DispatcherPriority.Normal)
         {
             Interval = delay,
         };
