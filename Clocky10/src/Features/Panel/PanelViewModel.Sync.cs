@@ -64,7 +64,7 @@ public sealed partial class PanelViewModel
         RefreshFooter();
     }
 
-    /// <summary>El HUD lleva una pastilla por entorno.</summary>
+    /// <summary>El panel lleva una pastilla por entorno.</summary>
     private void RebuildAccounts()
     {
         AccountChips.Clear();

@@ -10,7 +10,7 @@ using Clocky10.Support;
 namespace Clocky10.Features.Panel;
 
 /// <summary>
-/// Viewport del HUD: header de tarea en marcha + buscador de tareas.
+/// Modelo de vista del panel: header de tarea en marcha + buscador de tareas.
 /// </summary>
 public sealed partial class PanelViewModel : ObservableObject
 {
